@@ -11,6 +11,7 @@ using Il2CppInterop.Runtime.Injection;
 using System;
 using System.Diagnostics;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace WaterparkSeats;
 
@@ -53,6 +54,18 @@ public sealed class SeatsBehaviour : MonoBehaviour
     {
         if (_failed)
             return;
+        try
+        {
+            var kb = Keyboard.current;
+            if (kb != null && kb.f9Key.wasPressedThisFrame)
+                SeatProbe.Dump("F9");
+        }
+        catch (Exception e)
+        {
+            // One failure turns the probe key off for the rest of the session.
+            _failed = true;
+            Plugin.L.LogError($"Seats probe key: {e}");
+        }
     }
 
     public void OnGUI()
@@ -94,5 +107,13 @@ public sealed class SeatsBehaviour : MonoBehaviour
         _frames++;
         if (ms > _maxMs)
             _maxMs = ms;
+        if (Time.unscaledTime >= _nextReport)
+        {
+            Plugin.L.LogInfo($"Seats tick: average {_sumMs / _frames:0.000} ms, max {_maxMs:0.000} ms over {_frames} frames");
+            _sumMs = 0;
+            _maxMs = 0;
+            _frames = 0;
+            _nextReport = Time.unscaledTime + 10f;
+        }
     }
 }
