@@ -38,6 +38,8 @@ internal sealed class Park
 {
     private readonly PlayerCharacter _player;
     private readonly Camera _camera;
+    // Every object the park made, for the listing.
+    private static readonly System.Collections.Generic.List<GameObject> Made = new System.Collections.Generic.List<GameObject>();
     private readonly RuntimeAnimatorController _guestCtrl = new RuntimeAnimatorController { name = "AC_Guest" };
 
     public Park()
@@ -130,6 +132,7 @@ internal sealed class Park
     private static GameObject Make(string name, Transform parent, Vector3 pos, float yaw = 0f)
     {
         var g = new GameObject(name);
+        Made.Add(g);
         g.transform.SetParent(parent);
         g.transform.localPosition = pos;
         g.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
@@ -191,11 +194,10 @@ internal sealed class Park
 
     public void List()
     {
-        foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<GameObject>()))
+        foreach (var g in Made)
         {
-            var g = (GameObject)o;
-            if (g.transform.parent != null && g.name != "StaffRest") continue;
             var si = g.transform.GetComponent<SimpleInteraction>();
+            if (g.transform.parent != null && si == null) continue;
             var kind = si != null ? si.GetType().Name : g.transform.GetComponent<CayplayAI.AIBrain>() != null ? "guest"
                 : g.transform.GetComponent<Animator>() != null ? "animator" : g.transform.GetComponent<PlayerCharacter>() != null ? "player" : "object";
             Console.WriteLine($"park {g.name} {kind} {g.transform.position}{(si != null ? " slots " + si.Interactors.Count : "")}");
