@@ -26,9 +26,8 @@ public class PlayerCharacter : CharacterBase
     public PlayerMovementController PlayerMovementController { get; set; }
     public PlayerInteractionSystem InteractionSystem { get; set; }
     public PlayerInventorySystem InventorySystem { get; set; }
-    public bool TorsoLookAtSuppressed { get; private set; }
-
-    public void SetTorsoLookAtSuppressed(bool suppressed) => TorsoLookAtSuppressed = suppressed;
+    // The game stops the torso turning toward what the camera looks at; nothing here turns it.
+    public void SetTorsoLookAtSuppressed(bool suppressed) { }
 }
 
 public class CameraSystem : MonoBehaviour
