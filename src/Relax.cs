@@ -150,7 +150,7 @@ namespace WaterparkSeats
         private static readonly Dictionary<string, Learned> LearnedByType = new Dictionary<string, Learned>();
         /// <summary>
         /// Clip name to clip, collected from guest animator controllers. The first clip seen under
-        /// a name wins.
+        /// a name wins until it is destroyed.
         /// </summary>
         private static readonly Dictionary<string, AnimationClip> Clips = new Dictionary<string, AnimationClip>();
         private static float _nextCache;
@@ -646,7 +646,7 @@ namespace WaterparkSeats
             // false for it.
             if (rc == null || !ControllersSeen.Add(rc.Pointer)) return;
             foreach (var c in rc.animationClips)
-                if (c != null && !Clips.ContainsKey(c.name)) Clips[c.name] = c;
+                if (c != null && !(Clips.TryGetValue(c.name, out var had) && had != null)) Clips[c.name] = c;
         }
 
         private static int _raySeat = -1;
@@ -1256,8 +1256,8 @@ namespace WaterparkSeats
             var anim = player.Animator;
             if (anim == null) return;
             // A seat that has gone inactive or out of range leaves the body where it was this
-            // frame.
-            if (!SpotPose(_si, _seat, _furn, out var pos, out var rot)) return;
+            // frame, but a playing enter or exit clip still ends, so standing up can finish.
+            if (!SpotPose(_si, _seat, _furn, out var pos, out var rot)) { StepPhase(player, anim); return; }
             _tPos = pos + rot * _poseOffset;
             _tRot = rot * _poseRot;
             // In the pose, with no alignment pending, the body follows the target directly.
@@ -1695,7 +1695,7 @@ namespace WaterparkSeats
             {
                 var brain = o.TryCast<CayplayAI.AIBrain>();
                 AddClips(brain != null && brain.Animator != null ? brain.Animator.runtimeAnimatorController : null);
-                if (Clips.TryGetValue(name, out clip)) return clip;
+                if (Clips.TryGetValue(name, out clip) && clip != null) return clip;
             }
             return null;
         }
@@ -2219,8 +2219,10 @@ namespace WaterparkSeats
             // Offsets are reset first and restored below only if the new clip is the learned one.
             _poseOffset = Vector3.zero; _poseRot = Quaternion.identity;
             _vPos = _tPos; _vRot = _tRot; _corrT0 = -10f;
-            // An unknown start offset makes HoldPose read it first, then ease from there.
+            // An unknown start offset makes HoldPose read it first, then ease from there; a known
+            // one eases at once from where the current clip holds the body.
             if (!BodyGet(clip, true, out var st)) { _needStart = clip; _alignPending = true; _vPos = _tPos; _vRot = _tRot; }
+            else AlignInto(_lastRel, st);
             if (_kind != null && LearnedByType.TryGetValue(_kind.Type, out var la) && la.Clip == clip.name)
             { _poseOffset = la.Pos; _poseRot = la.Rot; }   // the learned offset belongs to the learned clip
             if (ChangeClip(player.Animator, clip))

@@ -47,6 +47,10 @@ public class JobTests
         // The exit clip ended on the seat, and the body is back on the player's root.
         Near((0.5f, 0f, 3f), run.Vec(3, "player"));
         Near(run.Vec(3, "player"), run.Vec(3, "body"));
+        // A bench taken away while seated still lets the exit clip end and the player stand up.
+        var gone = new HostRun().Run("look 0 0.3 3\nwait 0.1\npress E\nwait 2\nactive Bench off\npress E\nwait 2.5\nstate\n");
+        Assert.Equal("state animator AC_Player clip StandIdle", gone.Line(0, "animator"));
+        Assert.Contains("canMove True", gone.Line(0, "camera"));
     }
 
     [Fact]

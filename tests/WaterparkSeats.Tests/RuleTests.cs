@@ -109,13 +109,18 @@ public class RuleTests
     }
 
     [Fact]
-    public void TheFirstBodyReadingIsKeptAndPlacesTheEnterClip()
+    public void TheFirstBodyReadingIsKeptAndPlacesTheEnterAndRestyledClips()
     {
         var run = new HostRun().WithFile("welvotra.waterparkseats.body.txt",
-            "Customer_Sit_Chair_Enter_Front\tend\t0\t0.5\t0\nCustomer_Sit_Chair_Idle\tstart\t0\t0\t0\n")
-            .Run("at 24 0\nlook 24 0.3 3\nwait 0.1\npress E\nwait 0.5\nstate\nwait 2\n");
+            "Customer_Sit_Chair_Enter_Front\tend\t0\t0.5\t0\nCustomer_Sit_Chair_Idle\tstart\t0\t0\t0\n"
+            + "Customer_Sit_Chair_Idle_LeanBack\tstart\t0\t0.5\t0\n")
+            .Run("at 24 0\nlook 24 0.3 3\nwait 0.1\npress E\nwait 0.5\nstate\nwait 2\n"
+                + "hold C\nwait 0.1\nmouse 100 0\nwait 0.1\nrelease C\nwait 0.1\nstate\n");
         // The enter clip starts half a metre behind the seat, so that it ends where the pose begins.
         Near((24f, 0f, 3.5f), run.Vec(0, "body"));
+        // Leaning back starts from where the upright pose held the body, then eases onto the seat.
+        Assert.Contains("clip Customer_Sit_Chair_Idle_LeanBack", run.Line(1, "animator"));
+        Assert.InRange(run.Vec(1, "body").z, 3.3f, 3.5f);
         var body = File.ReadAllLines(run.ConfigFile("welvotra.waterparkseats.body.txt"));
         Assert.Single(body, l => l.StartsWith("Customer_Sit_Chair_Enter_Front\tend\t"));
         Assert.Equal("Customer_Sit_Chair_Enter_Front\tend\t0\t0.5\t0", body[0]);
