@@ -1283,8 +1283,8 @@ namespace WaterparkSeats
                             // An exit clip with an unknown start: once read, it is placed so the
                             // body starts where the seated body was. Its yaw is the target yaw,
                             // plus the seated body's yaw, minus the exit start's yaw.
-                            _vRot = YawRot(_tRot.eulerAngles.y + _seatRel.Item2 - rel.yaw);
-                            _vPos = _tPos + _tRot * _seatRel.Item1 - _vRot * rel.pos;
+                            _vRot = YawRot(_tRot.eulerAngles.y + _seatRel.yaw - rel.yaw);
+                            _vPos = _tPos + _tRot * _seatRel.pos - _vRot * rel.pos;
                         }
                         _alignPending = false;
                     }
@@ -1390,7 +1390,7 @@ namespace WaterparkSeats
         /// <summary>
         /// The body reading at the moment stand-up began. The exit clip is placed from it.
         /// </summary>
-        private static (Vector3, float) _seatRel = (Vector3.zero, 0f);
+        private static (Vector3 pos, float yaw) _seatRel = (Vector3.zero, 0f);
 
         /// <summary>
         /// Body offsets at the start and end of each clip, by name. They stay null until BodyLoad
@@ -1496,14 +1496,14 @@ namespace WaterparkSeats
         /// clip's start offset. It becomes the start of a correction, which HoldPose eases toward
         /// the target over CorrectTime.
         /// </summary>
-        private static void AlignInto(ValueTuple<Vector3, float> prevEnd, ValueTuple<Vector3, float> nextStart)
+        private static void AlignInto((Vector3 pos, float yaw) prevEnd, (Vector3 pos, float yaw) nextStart)
         {
             // The body's world point at the end of the previous clip.
-            Vector3 atRef = _vPos + _vRot * prevEnd.Item1;
+            Vector3 atRef = _vPos + _vRot * prevEnd.pos;
             // Turned so the next clip's start facing matches the previous clip's end facing.
-            var rot = YawRot(_vRot.eulerAngles.y + prevEnd.Item2 - nextStart.Item2);
+            var rot = YawRot(_vRot.eulerAngles.y + prevEnd.yaw - nextStart.yaw);
             _corrFromRot = rot;
-            _corrFromPos = atRef - rot * nextStart.Item1;
+            _corrFromPos = atRef - rot * nextStart.pos;
             _corrT0 = Time.time;
         }
 
@@ -1548,7 +1548,7 @@ namespace WaterparkSeats
                 _seatRel = _lastRel;
                 // Places the exit clip so its first frame puts the body where it sits now. Its yaw
                 // is the target yaw, plus the seated yaw, minus the exit clip's start yaw.
-                if (BodyGet(exit, true, out var st)) { _vRot = YawRot(_tRot.eulerAngles.y + _seatRel.Item2 - st.yaw); _vPos = _tPos + _tRot * _seatRel.Item1 - _vRot * st.pos; }
+                if (BodyGet(exit, true, out var st)) { _vRot = YawRot(_tRot.eulerAngles.y + _seatRel.yaw - st.yaw); _vPos = _tPos + _tRot * _seatRel.pos - _vRot * st.pos; }
                 else _needStart = exit;
                 return;
             }
