@@ -2341,12 +2341,12 @@ namespace WaterparkSeats
         /// The animator found by FindYogi.
         /// </summary>
         private static Animator _yogi;
-        private static Transform _medHipS;
-        private static Transform _medHipD;
+        private static Transform _medYogiHip;
+        private static Transform _medPlayerHip;
         /// <summary>
         /// Transform pairs for meditation, matched by bone name. ForceReset empties the list.
         /// </summary>
-        private static readonly List<(Transform s, Transform d)> _medPairs = new List<(Transform, Transform)>();
+        private static readonly List<(Transform yogi, Transform player)> _medPairs = new List<(Transform, Transform)>();
 
         // The animator running the meditation controller.
         private static Animator FindYogi()

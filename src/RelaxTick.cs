@@ -179,13 +179,13 @@ namespace WaterparkSeats
                 if (t.Pointer != anim.transform.Pointer && key.Length > 0 && !mine.ContainsKey(key)) mine[key] = t;
             }
             _medPairs.Clear();
-            _medHipS = null; _medHipD = null;
-            foreach (var s in _yogi.GetComponentsInChildren<Transform>(true))
+            _medYogiHip = null; _medPlayerHip = null;
+            foreach (var yogiBone in _yogi.GetComponentsInChildren<Transform>(true))
             {
-                string key = BoneKey(s.name);
-                if (s.Pointer == _yogi.transform.Pointer || !mine.TryGetValue(key, out var d)) continue;
-                _medPairs.Add((s, d));
-                if (key == "hips" || key == "pelvis") { _medHipS = s; _medHipD = d; }
+                string key = BoneKey(yogiBone.name);
+                if (yogiBone.Pointer == _yogi.transform.Pointer || !mine.TryGetValue(key, out var playerBone)) continue;
+                _medPairs.Add((yogiBone, playerBone));
+                if (key == "hips" || key == "pelvis") { _medYogiHip = yogiBone; _medPlayerHip = playerBone; }
             }
             var pmc = player.PlayerMovementController;
             if (pmc != null) { pmc.CanMove = false; pmc.LockCameraControl = false; }
@@ -203,7 +203,7 @@ namespace WaterparkSeats
             if (!_medDiag)
             {
                 _medDiag = true;
-                Plugin.L.LogInfo($"Seats: meditating like '{_yogi.gameObject.name}': {_medPairs.Count} bones paired, hips {(_medHipS != null ? "found" : "not found")}");
+                Plugin.L.LogInfo($"Seats: meditating like '{_yogi.gameObject.name}': {_medPairs.Count} bones paired, hips {(_medYogiHip != null ? "found" : "not found")}");
             }
         }
 
@@ -213,11 +213,11 @@ namespace WaterparkSeats
         /// </summary>
         private static void MeditatePose(PlayerCharacter player)
         {
-            foreach (var (s, d) in _medPairs)
-                if (s != null && d != null) d.localRotation = s.localRotation;
+            foreach (var (yogiBone, playerBone) in _medPairs)
+                if (yogiBone != null && playerBone != null) playerBone.localRotation = yogiBone.localRotation;
             var anim = player.Animator;
-            if (_medHipS == null || _medHipD == null || _yogi == null || anim == null) return;
-            _medHipD.position = anim.transform.TransformPoint(_yogi.transform.InverseTransformPoint(_medHipS.position));
+            if (_medYogiHip == null || _medPlayerHip == null || _yogi == null || anim == null) return;
+            _medPlayerHip.position = anim.transform.TransformPoint(_yogi.transform.InverseTransformPoint(_medYogiHip.position));
         }
     }
 }
