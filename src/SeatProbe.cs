@@ -70,9 +70,9 @@ static class SeatProbe
             foreach (var a in player.GetComponentsInChildren<Animator>(true))
             {
                 all++;
-                sb.AppendLine($"  animator in children: {Path_(a.transform)} enabled={a.enabled} ctrl={a.runtimeAnimatorController?.name ?? "null"}");
+                sb.AppendLine($"  animator in children: {TransformPath(a.transform)} enabled={a.enabled} ctrl={a.runtimeAnimatorController?.name ?? "null"}");
             }
-            sb.AppendLine($"  ({all} animators; CharacterBase.Animator = {(player.Animator != null ? Path_(player.Animator.transform) : "null")})");
+            sb.AppendLine($"  ({all} animators; CharacterBase.Animator = {(player.Animator != null ? TransformPath(player.Animator.transform) : "null")})");
 
             // Kept in its own try so that a failure in these optional lookups still lets
             // DumpAnimator below run for the player.
@@ -116,7 +116,7 @@ static class SeatProbe
                 // Skips the player's own colliders so the camera ray does not stop on the local
                 // character.
                 if (selfTr != null && c.transform.IsChildOf(selfTr)) continue;
-                sb.AppendLine($"hit '{Path_(c.transform)}' dist={h.distance:0.00} trigger={c.isTrigger}");
+                sb.AppendLine($"hit '{TransformPath(c.transform)}' dist={h.distance:0.00} trigger={c.isTrigger}");
                 var chain = new List<string>();
                 // Climbs from the hit collider to the root, collecting "object:Type" for every
                 // MonoBehaviour; the 40 cap is checked per transform, so one transform with many
@@ -295,7 +295,7 @@ static class SeatProbe
             {
                 var t = si.transform;
                 sb.AppendLine($"{TypeName(si)} '{si.gameObject.name}' pos={V(t.position)} dist={Vector3.Distance(t.position, selfPos):0.0} active={si.isActiveAndEnabled}");
-                sb.AppendLine($"    parent='{(t.parent != null ? Path_(t.parent, 3) : "-")}'");
+                sb.AppendLine($"    parent='{(t.parent != null ? TransformPath(t.parent, 3) : "-")}'");
                 sb.AppendLine($"    anim state='{si.AnimationState}' bool='{si.AnimationBool}' in='{si.AnimationTriggerIn}' out='{si.AnimationTriggerOut}'");
                 sb.AppendLine($"    type={SafeStr(() => si.InteractionType.ToString())} loc={SafeStr(() => si.InteractionLocation.ToString())} logic={SafeStr(() => si.InteractionLogic.ToString())} maxUsers={si.MaxSimultaneousUsers} users={si.NumCurrentUsers} visitor={si.CanBeUsedByVisitor} staff={si.CanBeUsedByStaff} rotateToSpot={si.ShouldRotateTowardsInteractionSpot} dur={SafeStr(() => si.DismissTime.ToString("0.0", Inv))}");
                 var infos = si.Interactors;
@@ -425,7 +425,7 @@ static class SeatProbe
     {
         if (a == null) { sb.AppendLine($"{who}: no animator"); return; }
 
-        sb.AppendLine($"{who} animator on '{Path_(a.transform)}' enabled={a.enabled} active={a.isActiveAndEnabled} initialized={a.isInitialized} applyRootMotion={a.applyRootMotion} culling={a.cullingMode} speed={a.speed}");
+        sb.AppendLine($"{who} animator on '{TransformPath(a.transform)}' enabled={a.enabled} active={a.isActiveAndEnabled} initialized={a.isInitialized} applyRootMotion={a.applyRootMotion} culling={a.cullingMode} speed={a.speed}");
 
         var ctrl = a.runtimeAnimatorController;
         if (ctrl == null) sb.AppendLine("  controller: null");
@@ -638,7 +638,7 @@ static class SeatProbe
     /// Collects up to max names from t upward, then reverses them so the list runs from the top
     /// down; for example, with max 3, C under Root/A/B gives "A/B/C", with the top levels dropped.
     /// </summary>
-    static string Path_(Transform t, int max = 6)
+    static string TransformPath(Transform t, int max = 6)
     {
         var parts = new List<string>();
         for (int i = 0; t != null && i < max; i++, t = t.parent) parts.Add(t.name);
