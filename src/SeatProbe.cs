@@ -45,7 +45,7 @@ static class SeatProbe
     public static void Dump(string why)
     {
         var sb = new StringBuilder();
-        sb.AppendLine($"=== Waterpark Seats 0.0.1 probe ({why}) {System.DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+        sb.AppendLine($"=== Waterpark Seats {Plugin.Version} probe ({why}) {System.DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 
         PlayerCharacter player = null;
         Animator pa = null;
@@ -239,7 +239,7 @@ static class SeatProbe
             // Groups the interactions by type name together with their four animation strings, so
             // each distinct setup becomes one line, sorted ordinally.
             foreach (var g in all
-                .GroupBy<SimpleInteraction, string>(si => TypeName(si) + " | state='" + si.AnimationState +
+                .GroupBy(si => TypeName(si) + " | state='" + si.AnimationState +
                     "' bool='" + si.AnimationBool + "' in='" + si.AnimationTriggerIn + "' out='" + si.AnimationTriggerOut + "'")
                 .OrderBy(g => g.Key, StringComparer.Ordinal))
             {
